@@ -1,0 +1,66 @@
+using System.Collections.ObjectModel;
+using System.Management.Automation;
+using PowerShellLibrary;
+using Xunit;
+
+namespace PowerShellLibrary.Tests
+{
+    public class InvokerTests
+    {
+        private static Collection<PSObject> Run(Invoker invoker, params string[] scripts)
+        {
+            return invoker.ExecutePowerShellScriptSync(new Collection<string>(scripts));
+        }
+
+        [Fact]
+        public void ExecutePowerShellScriptSyncKeepsSessionAndRunsScriptsAsOnePipeline()
+        {
+            using (Invoker invoker = new Invoker())
+            {
+                Run(invoker, "$base += 40; function Add-Two($n) { $n + 2 }");
+                Assert.Equal(42, Run(invoker, "Add-Two $base")[0].BaseObject);
+
+                Collection<PSObject> output = Run(invoker, "1, 2, 3", "$input | ForEach-Object { $_ * 10 }");
+                Assert.Equal(new object[] { 10, 20, 30 }, new object[] { output[0].BaseObject, output[1].BaseObject, output[2].BaseObject });
+            }
+        }
+
+        [Fact]
+        public void GetErrorMessagesAppendsMessagesOfTheLastRun()
+        {
+            using (Invoker invoker = new Invoker())
+            {
+                Collection<string> messages = new Collection<string> { "kept" };
+                Assert.False(invoker.GetErrorMessages(messages));
+
+                Run(invoker, "Write-Error 'first fault'");
+                Assert.True(invoker.GetErrorMessages(messages));
+                Assert.Equal(new[] { "kept", "first fault" }, messages);
+                Assert.True(invoker.GetErrorMessages(null));
+            }
+        }
+
+        [Fact]
+        public void DisposeEndsTheSessionAndALaterCallStartsAFreshOne()
+        {
+            using (Invoker invoker = new Invoker())
+            {
+                Run(invoker, "$kept = 'before'; Write-Error 'fault'");
+                invoker.Dispose();
+                Assert.False(invoker.GetErrorMessages(new Collection<string>()));
+
+                Assert.Equal(true, Run(invoker, "$null -eq $kept")[0].BaseObject);
+            }
+        }
+
+        [Fact]
+        public void ExecutePowerShellScriptSyncThrowsOnEmptyCollectionAndTerminatingError()
+        {
+            using (Invoker invoker = new Invoker())
+            {
+                Assert.Throws<PSInvalidOperationException>(() => Run(invoker));
+                Assert.Throws<RuntimeException>(() => Run(invoker, "throw 'stop'"));
+            }
+        }
+    }
+}
