@@ -55,8 +55,8 @@ namespace PowerShellLibrary
                 // caller's collection, which is never cleared here.
                 if (flag1 == flag2)
                 {
-                    // Records are read from the error stream, which is not cleared between calls,
-                    // so messages from earlier runs can be included too.
+                    // Records are read from the error stream, which Initialize clears before each
+                    // run, so only the last run's messages are included.
                     int count = this.ps.Streams.Error.Count;
                     if (count > 0 && errorMessages != null)
                     {
@@ -108,6 +108,7 @@ namespace PowerShellLibrary
             // Commands from the previous run are cleared so each call runs only its own scripts,
             // while the session state (variables, functions) stays alive in the reused runspace.
             this.ps.Commands.Clear();
+            this.ps.Streams.Error.Clear();
             return true;
         }
 

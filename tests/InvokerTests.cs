@@ -37,6 +37,14 @@ namespace PowerShellLibrary.Tests
                 Assert.True(invoker.GetErrorMessages(messages));
                 Assert.Equal(new[] { "kept", "first fault" }, messages);
                 Assert.True(invoker.GetErrorMessages(null));
+
+                Run(invoker, "Write-Error 'second fault'");
+                Collection<string> secondMessages = new Collection<string>();
+                Assert.True(invoker.GetErrorMessages(secondMessages));
+                Assert.Equal(new[] { "second fault" }, secondMessages);
+
+                Run(invoker, "'clean'");
+                Assert.False(invoker.GetErrorMessages(new Collection<string>()));
             }
         }
 
