@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Management.Automation;
 using PowerShellLibrary;
 using Xunit;
@@ -21,7 +22,7 @@ namespace PowerShellLibrary.Tests
                 Assert.Equal(42, Run(invoker, "Add-Two $base")[0].BaseObject);
 
                 Collection<PSObject> output = Run(invoker, "1, 2, 3", "$input | ForEach-Object { $_ * 10 }");
-                Assert.Equal(new object[] { 10, 20, 30 }, new object[] { output[0].BaseObject, output[1].BaseObject, output[2].BaseObject });
+                Assert.Equal(new object[] { 10, 20, 30 }, output.Select(item => item.BaseObject));
             }
         }
 
