@@ -45,15 +45,14 @@ namespace PowerShellLibrary
         [return: MarshalAs(UnmanagedType.U1)]
         public bool GetErrorMessages(Collection<string> errorMessages)
         {
-            bool flag1 = true;
-            bool flag2 = false;
+            bool hadErrors = false;
             PowerShell powerShell = this.ps;
             if (powerShell != null)
             {
-                flag2 = powerShell.HadErrors;
+                hadErrors = powerShell.HadErrors;
                 // Messages are collected only when HadErrors is true; errors are appended to the
                 // caller's collection, which is never cleared here.
-                if (flag1 == flag2)
+                if (hadErrors)
                 {
                     // Records are read from the error stream, which Initialize clears before each
                     // run, so only the last run's messages are included.
@@ -78,7 +77,7 @@ namespace PowerShellLibrary
                 }
             }
             // Returns false when no PowerShell instance exists yet or after disposal.
-            return flag2;
+            return hadErrors;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
