@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 
 namespace PowerShellLibrary
 {
@@ -42,7 +40,6 @@ namespace PowerShellLibrary
             return this.ps.Invoke();
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool GetErrorMessages(Collection<string> errorMessages)
         {
             bool hadErrors = false;
@@ -80,7 +77,6 @@ namespace PowerShellLibrary
             return hadErrors;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool Initialize()
         {
             if (this.ps == null)
@@ -128,8 +124,7 @@ namespace PowerShellLibrary
             }
         }
 
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
